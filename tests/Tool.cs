@@ -22,7 +22,12 @@ namespace IJMigrationTool.Tests
 
         public static int Run(out string output, params string[] args)
         {
-            ProcessStartInfo info = new ProcessStartInfo("mono", string.Join(" ", new[] { Path.Combine(Dir, "IJMigrationTool.exe") }.Concat(args).Select(a => "\"" + a + "\"")))
+            return Exec("IJMigrationTool.exe", out output, args);
+        }
+
+        public static int Exec(string exe, out string output, params string[] args)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("mono", string.Join(" ", new[] { Path.Combine(Dir, exe) }.Concat(args).Select(a => "\"" + a + "\"")))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,

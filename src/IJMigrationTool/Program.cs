@@ -26,8 +26,8 @@ namespace IJMigrationTool
     static class Program
     {
         /// <summary>
-        /// The attach/free pair is declared here but Main never calls it, so console output in
-        /// command mode depends on how the host process was started.
+        /// Main attaches to the parent's console in command mode, so that the output of this
+        /// window program reaches it, and frees it before it returns.
         /// </summary>
         [DllImport("Kernel32.dll")]
         public static extern bool AttachConsole(int processId);
@@ -55,6 +55,7 @@ namespace IJMigrationTool
             }
             else
             {
+                AttachConsole(-1);
                 migrationImp miginp = new migrationImp();
                 // Every command-line verb relies on the loaded settings, including Backup's
                 // modeBackup flag, so they have to be loaded before any branch runs.
@@ -277,6 +278,7 @@ namespace IJMigrationTool
                         Properties.Resources.RestoreUsage
                     ));
                 }
+                FreeConsole();
             }
             return result;
         }

@@ -2215,7 +2215,7 @@ namespace IJMigrationTool
 
         private string getRegistryRoot(string source)
         {
-            string[] arg = source.Split(' ');
+            string[] arg = source.ToUpper().Split(' ');
             string reg_prod = "Professional";
             int i = 2;
             if (arg[i] == "PRO")
