@@ -49,8 +49,8 @@ namespace IJMigrationTool.Tests
         [Fact]
         public void BackupHoldsEveryUserDataFile()
         {
-            string nested = Path.Combine(Installations.UserData("R19"), "Template", "plot.ctb");
-            Directory.CreateDirectory(Path.GetDirectoryName(nested));
+            string nested = Installations.UserData("R19") + @"\Template\plot.ctb";
+            Directory.CreateDirectory(Installations.UserData("R19") + @"\Template");
             File.WriteAllText(nested, "plot style");
             string archive = Path.Combine(Path.GetTempPath(), "backup.zip");
 

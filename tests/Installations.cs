@@ -19,18 +19,45 @@ namespace IJMigrationTool.Tests
         // as List prints them: Mono's registry keeps key names in lower case
         public const string V2019 = "ijcad 2019 pro jpn (64bit)";
         public const string V2020 = "ijcad 2020 pro jpn (64bit)";
+        public const string V2017 = "ijcad 2017 pro jpn (64bit)";
+        public const string Std2020 = "ijcad 2020 std jpn (64bit)";
 
-        static readonly string[] products = { "IJCAD 2019 PRO JPN", "IJCAD 2020 PRO JPN" };
+        static readonly string[] products = { "IJCAD 2019 PRO JPN", "IJCAD 2020 PRO JPN", "IJCAD 2017 PRO JPN", "IJCAD 2020 STD JPN" };
 
         public static string UserData(string release)
         {
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GaltaTro", "IJCAD Professional", release, "ja-JP");
+            // as the program forms it, backslashes and all
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"GaltaTro\IJCAD Professional\" + release + @"\ja-JP");
         }
 
         public Installations()
         {
             Install(products[0], @"IJCAD Professional\R19\ja-JP", "<<Unnamed Profile>>", "Second");
             Install(products[1], @"IJCAD Professional\R20\ja-JP", "<<Unnamed Profile>>");
+            Install(products[2], @"IJCAD Professional\R17.0\ja-JP", "<<Unnamed Profile>>");
+            Install(products[3], @"IJCAD Standard\R20\ja-JP", "<<Unnamed Profile>>");
+        }
+
+        /// <summary>
+        /// Sets a value under CurrentUser\Software\GaltaTro and writes it out at once, for the
+        /// program's next run to read.
+        /// </summary>
+        public static void SetValue(string key, string name, object value, RegistryValueKind kind)
+        {
+            using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Software\GaltaTro\" + key))
+            {
+                k.SetValue(name, value, kind);
+                k.Flush();
+            }
+        }
+
+        /// <summary>
+        /// Exports an application with the program and returns the archive's registry document.
+        /// </summary>
+        public static XmlDocument Export(string application, string archive)
+        {
+            Assert.Equal(0, Tool.Run(out string output, "Export", application, archive));
+            return ReadXml(archive, "currentUser.xml");
         }
 
         public static void Install(params string[] args)

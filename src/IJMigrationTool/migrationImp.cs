@@ -4055,7 +4055,7 @@ namespace IJMigrationTool
             updateVariables();
             upgradeToolbarSettings();
             updateDemandLoadInfo2(IRegPath, IExePath);
-            setCurrentWorkspace(IRegPath, "");
+            setCurrentWorkspace(IRegPath, getCurrentProfile(IRegPath));
 
             txLog += string.Format("Finish restore settings {0:G}\r\n", System.DateTime.Now);
             return result;

@@ -214,6 +214,7 @@ int WritePrivateProfileString(const char *section, const char *key, const char *
     ini f;
     int header, end, i, result;
     char *line;
+    const char *name;
     readIni(path, &f);
     findSection(&f, section, &header, &end);
     if (!key || !value)
@@ -234,11 +235,13 @@ int WritePrivateProfileString(const char *section, const char *key, const char *
     }
     else
     {
-        line = malloc(strlen(key) + strlen(value) + 2);
-        sprintf(line, "%s=%s", key, value);
         i = header >= 0 ? findKey(&f, header, end, key) : -1;
         if (i >= 0)
         {
+            /* the key keeps the name the file gives it */
+            int n = keyLength(f.lines[i], &name);
+            line = malloc(n + strlen(value) + 2);
+            sprintf(line, "%.*s=%s", n, name, value);
             free(f.lines[i]);
             f.lines[i] = line;
         }
@@ -252,6 +255,8 @@ int WritePrivateProfileString(const char *section, const char *key, const char *
                 header = f.count++;
                 end = f.count;
             }
+            line = malloc(strlen(key) + strlen(value) + 2);
+            sprintf(line, "%s=%s", key, value);
             /* after the section's last non-blank line */
             while (end > header + 1 && *skipSpace(f.lines[end - 1]) == 0)
                 end--;
