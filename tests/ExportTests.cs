@@ -27,7 +27,7 @@ namespace IJMigrationTool.Tests
 
             XmlDocument reg = Installations.ReadXml(archive, "currentUser.xml");
             XmlElement current = Installations.Value(reg, Profile, "(Default)");
-            Assert.Equal("<<Unnamed Profile>>", current.GetAttribute("value"));
+            Assert.Equal("<<Unnamed Profile>>", current.GetAttribute("value"), ignoreCase: true);
             Assert.False(current.HasAttribute("type"));
             XmlElement gcad = Installations.Value(reg, Profile + @"\<<Unnamed Profile>>\General", "GCAD");
             Assert.Equal("REG_EXPAND_SZ", gcad.GetAttribute("type"));

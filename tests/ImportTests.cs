@@ -237,7 +237,7 @@ namespace IJMigrationTool.Tests
 
             XmlDocument reg = Installations.Export(Installations.V2019, Tmp("check.zip"));
             string profiles = @"HKEY_CURRENT_USER\Software\GaltaTro\" + R19 + @"\Profiles";
-            Assert.Equal(Unnamed, Installations.Value(reg, profiles, "(Default)").GetAttribute("value"));
+            Assert.Equal(Unnamed, Installations.Value(reg, profiles, "(Default)").GetAttribute("value"), ignoreCase: true);
             Assert.Equal("0x00000042 (66)", Installations.Value(reg, profiles + @"\" + Unnamed + @"\General", "DefaultFormatForSave").GetAttribute("value"));
             Assert.Null(Installations.Value(reg, profiles + @"\" + Unnamed + @"\Added", "x"));
             Assert.Equal(pgp, File.ReadAllText(Support19 + "gcad.pgp"));

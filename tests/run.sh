@@ -7,4 +7,4 @@ cd "$(dirname "$0")/.."
 dotnet build tests/IJMigrationTool.Tests.csproj
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
 export HOME="$(mktemp -d)" MONO_IOMAP=all
-TMPDIR="$HOME" mono "$runner" bin/IJMigrationTool.Tests.dll -noshadow "$@"
+TMPDIR="$HOME" xvfb-run -a mono "$runner" bin/IJMigrationTool.Tests.dll -noshadow "$@"

@@ -3032,9 +3032,9 @@ namespace IJMigrationTool
                 curDoc = new XmlDocument();
                 curDoc.Load(Path.Combine(ITempPath,"currentUser.xml"));
                 //HEAD
-                foreach (XmlElement g0 in ((XmlElement)((XmlElement)((XmlElement)((XmlElement)((XmlElement)((XmlElement)((XmlElement)curDoc.DocumentElement.FirstChild).FirstChild).FirstChild).FirstChild).FirstChild).FirstChild).FirstChild).ChildNodes)
+                foreach (XmlElement g0 in ((XmlElement)((XmlElement)((XmlElement)((XmlElement)((XmlElement)((XmlElement)curDoc.DocumentElement.FirstChild).FirstChild).FirstChild).FirstChild).FirstChild).FirstChild).ChildNodes)
                 {
-                    if (g0.GetAttribute("name") == "Profiles")
+                    if (string.Compare(g0.GetAttribute("name"), "Profiles", true) == 0)
                     {
                         foreach (XmlElement g1 in g0.ChildNodes)
                         {

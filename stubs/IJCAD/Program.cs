@@ -6,7 +6,7 @@
  *   mono IJCAD.exe "IJCAD 2019 PRO JPN" "IJCAD Professional\R19\ja-JP" "<<Unnamed Profile>>"
  *
  * HKLM  SOFTWARE\GaltaTro\<product>\Setup            path = C:\Program Files\GaltaTro\<product>
- * HKCU  Software\GaltaTro\<root>\Profiles            (default) = the first profile
+ * HKCU  Software\GaltaTro\<root>\Profiles            (default) = the first profile, as its key is named
  *       ...\Profiles\<profile>\General               GCAD (REG_EXPAND_SZ) = the user data Support folder,
  *                                                     DefaultFormatForSave (REG_DWORD)
  *       ...\Profiles\<profile>\Config                FrameState (REG_BINARY)
@@ -47,7 +47,6 @@ namespace IJCAD
             int format = string.CompareOrdinal(release, "R18") < 0 ? 62 : 66;
             using (RegistryKey profiles = Registry.CurrentUser.CreateSubKey(@"Software\GaltaTro\" + root + @"\Profiles"))
             {
-                profiles.SetValue("", args[2]);
                 for (int i = 2; i < args.Length; i++)
                 {
                     using (RegistryKey general = profiles.CreateSubKey(args[i] + @"\General"))
@@ -60,6 +59,8 @@ namespace IJCAD
                         config.SetValue("FrameState", new byte[] { 1, 0, 0x2c, 0xff }, RegistryValueKind.Binary);
                     }
                 }
+                // the current profile, named as the registry stores its key (Mono's in lower case)
+                profiles.SetValue("", Array.Find(profiles.GetSubKeyNames(), n => string.Equals(n, args[2], StringComparison.OrdinalIgnoreCase)));
             }
             Console.WriteLine("{0} installed: {1}", product, userData);
             return 0;
