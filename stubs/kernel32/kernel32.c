@@ -214,7 +214,7 @@ int WritePrivateProfileString(const char *section, const char *key, const char *
     ini f;
     int header, end, i, result;
     char *line;
-    const char *name;
+    const char *name = key;
     readIni(path, &f);
     findSection(&f, section, &header, &end);
     if (!key || !value)
@@ -236,12 +236,12 @@ int WritePrivateProfileString(const char *section, const char *key, const char *
     else
     {
         i = header >= 0 ? findKey(&f, header, end, key) : -1;
+        /* a key already there keeps the name the file gives it */
+        int n = i >= 0 ? keyLength(f.lines[i], &name) : (int)strlen(key);
+        line = malloc(n + strlen(value) + 2);
+        sprintf(line, "%.*s=%s", n, name, value);
         if (i >= 0)
         {
-            /* the key keeps the name the file gives it */
-            int n = keyLength(f.lines[i], &name);
-            line = malloc(n + strlen(value) + 2);
-            sprintf(line, "%.*s=%s", n, name, value);
             free(f.lines[i]);
             f.lines[i] = line;
         }
@@ -255,8 +255,6 @@ int WritePrivateProfileString(const char *section, const char *key, const char *
                 header = f.count++;
                 end = f.count;
             }
-            line = malloc(strlen(key) + strlen(value) + 2);
-            sprintf(line, "%s=%s", key, value);
             /* after the section's last non-blank line */
             while (end > header + 1 && *skipSpace(f.lines[end - 1]) == 0)
                 end--;
