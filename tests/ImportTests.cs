@@ -174,6 +174,9 @@ namespace IJMigrationTool.Tests
             File.WriteAllText(Support20 + "changed.txt", "old");
             File.WriteAllText(Support19 + "same.txt", "same");
             File.WriteAllText(Support20 + "same.txt", "same");
+            Cuix(Support19 + "kept.cuix", "^C^C_CIRCLE", true);
+            Cuix(Support20 + "kept.cuix", "^C^C_ARC", false);
+            byte[] cuix20 = File.ReadAllBytes(Support20 + "kept.cuix");
             Installations.SetValue(R20 + @"\Profiles\kept\General", "Marker", "before", RegistryValueKind.String);
 
             WithSettings(new IJMigSettings { makeBak = true }, () => Import(Installations.V2019, Installations.V2020, Unnamed, "kept"));
@@ -181,6 +184,11 @@ namespace IJMigrationTool.Tests
             Assert.Equal("new", File.ReadAllText(Support20 + "changed.txt"));
             Assert.Equal("old", File.ReadAllText(Support20 + "changed.txt.bk0"));
             Assert.False(File.Exists(Support20 + "same.txt.bk0"));
+            // the backup is a copy, so the target cuix is still there to merge into
+            XmlDocument menu = CuixPart(Support20 + "kept.cuix", "MenuGroup.cui");
+            Assert.Equal("^C^C_ARC", menu.SelectSingleNode("//MenuMacro[@UID='MM_2']//Command").InnerText);
+            Assert.Equal("^C^C_CIRCLE", menu.SelectSingleNode("//MenuMacro[@UID='MM_20']//Command").InnerText);
+            Assert.Equal(cuix20, File.ReadAllBytes(Support20 + "kept.cuix.bk0"));
             Assert.Equal("before", Value(@"\kept.bk0\General", "Marker"));
         }
 

@@ -3352,8 +3352,8 @@ namespace IJMigrationTool
                     }
                     cout++;
                 }
-                txLog += string.Format(" Rename {0} => {1}\r\n", Path.GetFileName(target), Path.GetFileName(bak));
-                File.Move(target, bak);
+                txLog += string.Format(" Copy {0} => {1}\r\n", Path.GetFileName(target), Path.GetFileName(bak));
+                File.Copy(target, bak);
             }
         }
 
