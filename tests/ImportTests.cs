@@ -63,6 +63,7 @@ namespace IJMigrationTool.Tests
         {
             string data19 = Installations.UserData("R19"), data20 = Installations.UserData("R20");
             Installations.SetValue(R19 + @"\Profiles\" + Unnamed + @"\General", "TemplatePath", data19 + @"\Template", RegistryValueKind.String);
+            Installations.SetValue(R19 + @"\Profiles\" + Unnamed + @"\General", "ToolPalettePath", @"C:\Program Files\GaltaTro\IJCAD 2019 PRO JPN\ToolPalette", RegistryValueKind.String);
             File.WriteAllText(Support19 + "only2019.txt", "2019");
             foreach (string old in Directory.GetFiles(Path.GetTempPath(), "IJMigration.*.log"))
             {
@@ -77,6 +78,7 @@ namespace IJMigrationTool.Tests
             Assert.Equal(data20 + @"\Support", v(@"\migrated\General", "GCAD").GetAttribute("value"));
             Assert.Equal("REG_EXPAND_SZ", v(@"\migrated\General", "GCAD").GetAttribute("type"));
             Assert.Equal(data20 + @"\Template", v(@"\migrated\General", "TemplatePath").GetAttribute("value"));
+            Assert.Equal(@"C:\Program Files\GaltaTro\IJCAD 2020 PRO JPN\ToolPalette", v(@"\migrated\General", "ToolPalettePath").GetAttribute("value"));
             Assert.Equal("0x00000042 (66)", v(@"\migrated\General", "DefaultFormatForSave").GetAttribute("value"));
             Assert.Equal("01 00 2c ff", v(@"\migrated\Config", "FrameState").GetAttribute("value"));
             Assert.Null(v(@"\Second\General", "GCAD"));

@@ -5,7 +5,7 @@
  *   mono IJCAD.exe <product> <registry root> <profile>...
  *   mono IJCAD.exe "IJCAD 2019 PRO JPN" "IJCAD Professional\R19\ja-JP" "<<Unnamed Profile>>"
  *
- * HKLM  SOFTWARE\GaltaTro\<product>\Setup            path = C:\Program Files\GaltaTro\<product>
+ * HKLM  SOFTWARE\GaltaTro\<product>\Setup            path = C:\Program Files\GaltaTro\<product>\
  * HKCU  Software\GaltaTro\<root>\Profiles            (default) = the first profile, as its key is named
  *       ...\Profiles\<profile>\General               GCAD (REG_EXPAND_SZ) = the user data Support folder,
  *                                                     DefaultFormatForSave (REG_DWORD)
@@ -32,7 +32,7 @@ namespace IJCAD
 
             using (RegistryKey setup = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\GaltaTro\" + product + @"\Setup"))
             {
-                setup.SetValue("path", @"C:\Program Files\GaltaTro\" + product);
+                setup.SetValue("path", @"C:\Program Files\GaltaTro\" + product + @"\");
             }
 
             // formed as the tool's getUserDataRoot forms it, so that its path rewriting applies
