@@ -113,17 +113,6 @@ namespace IJMigrationTool.Tests
             }
         }
 
-        static XmlDocument CuixPart(string path, string part)
-        {
-            XmlDocument doc = new XmlDocument();
-            using (ZipArchive zip = ZipFile.OpenRead(path))
-            using (Stream s = zip.GetEntry(part).Open())
-            {
-                doc.Load(s);
-            }
-            return doc;
-        }
-
         static string Gtc(bool mine)
         {
             return "<ToolPalette><Palettes><Item TYPE=\"Palette\" EOL=\"FALSE\"><ID>P1</ID><Name>Draw</Name>"
@@ -142,14 +131,14 @@ namespace IJMigrationTool.Tests
 
             Import(Installations.V2019, Installations.V2020, Unnamed, "merged");
 
-            XmlDocument menu = CuixPart(Support20 + "mine.cuix", "MenuGroup.cui");
+            XmlDocument menu = Installations.ReadXml(Support20 + "mine.cuix", "MenuGroup.cui");
             Assert.Equal("^C^C_ARC", menu.SelectSingleNode("//MenuMacro[@UID='MM_2']//Command").InnerText);
             // the source's macro clashes with the target's UID and gets a new one
             Assert.Equal("^C^C_CIRCLE", menu.SelectSingleNode("//MenuMacro[@UID='MM_20']//Command").InnerText);
-            XmlDocument toolbars = CuixPart(Support20 + "mine.cuix", "ToolbarRoot.cui");
+            XmlDocument toolbars = Installations.ReadXml(Support20 + "mine.cuix", "ToolbarRoot.cui");
             Assert.NotNull(toolbars.SelectSingleNode("//Toolbar[@UID='TB_DRAW']"));
             Assert.Equal("MM_20", ((XmlElement)toolbars.SelectSingleNode("//Toolbar[@UID='TB_MINE']//MacroRef")).GetAttribute("MenuMacroID"));
-            XmlDocument ribbon = CuixPart(Support20 + "mine.cuix", "RibbonRoot.cui");
+            XmlDocument ribbon = Installations.ReadXml(Support20 + "mine.cuix", "RibbonRoot.cui");
             Assert.Equal("MM_20", ((XmlElement)ribbon.SelectSingleNode("//RibbonPanelSource[@UID='RBN_MINE']//RibbonCommandButton")).GetAttribute("MenuMacroID"));
 
             XmlDocument gtc = new XmlDocument();
@@ -187,7 +176,7 @@ namespace IJMigrationTool.Tests
             Assert.Equal("old", File.ReadAllText(Support20 + "changed.txt.bk0"));
             Assert.False(File.Exists(Support20 + "same.txt.bk0"));
             // the backup is a copy, so the target cuix is still there to merge into
-            XmlDocument menu = CuixPart(Support20 + "kept.cuix", "MenuGroup.cui");
+            XmlDocument menu = Installations.ReadXml(Support20 + "kept.cuix", "MenuGroup.cui");
             Assert.Equal("^C^C_ARC", menu.SelectSingleNode("//MenuMacro[@UID='MM_2']//Command").InnerText);
             Assert.Equal("^C^C_CIRCLE", menu.SelectSingleNode("//MenuMacro[@UID='MM_20']//Command").InnerText);
             Assert.Equal(cuix20, File.ReadAllBytes(Support20 + "kept.cuix.bk0"));
