@@ -100,10 +100,18 @@ namespace IJMigrationTool.Tests
             string ribbon = "<RibbonRoot><RibbonPanelSourceCollection><RibbonPanelSource UID=\"RBN_DRAW\"><Name>Draw</Name></RibbonPanelSource>"
                 + (mine ? "<RibbonPanelSource UID=\"RBN_MINE\"><Name>Mine</Name><RibbonRow UID=\"RR_1\"><RibbonCommandButton UID=\"RCB_1\" MenuMacroID=\"MM_2\"/></RibbonRow></RibbonPanelSource>" : "")
                 + "</RibbonPanelSourceCollection><RibbonTabSourceCollection/></RibbonRoot>";
+            // the source adds panels to a ribbon tab of a shared workspace, and a workspace under a
+            // new UID whose name the target already gives another
+            string workspaces = "<WorkspaceRoot><WorkspaceConfigRoot/><Workspace UID=\"WS_1\"><Name>Drafting</Name><WSRibbonRoot>"
+                + "<WSRibbonTabSourceReference MenuGroup=\"USER\" TabId=\"RT_1\"><WSRibbonPanelSourceReference PanelId=\"RBN_DRAW\"/>"
+                + (mine ? "<WSRibbonPanelSourceReference PanelId=\"RBN_MINE\"/><WSRibbonPanelSourceReference PanelId=\"RBN_MORE\"/>" : "")
+                + "</WSRibbonTabSourceReference></WSRibbonRoot></Workspace>"
+                + "<Workspace UID=\"" + (mine ? "WS_2" : "WS_3") + "\"><Name>Mine</Name><WSRibbonRoot/></Workspace></WorkspaceRoot>";
+            string info = "<Menu_Package_Info><PartData PartData_Name=\"/MenuGroup.cui\" PartData_Modified=\"2000-01-01T00:00:00.0000000+00:00\"/></Menu_Package_Info>";
             File.Delete(path);
             using (ZipArchive zip = ZipFile.Open(path, ZipArchiveMode.Create))
             {
-                foreach (var part in new[] { ("MenuGroup.cui", menu), ("ToolbarRoot.cui", toolbars), ("RibbonRoot.cui", ribbon) })
+                foreach (var part in new[] { ("MenuGroup.cui", menu), ("ToolbarRoot.cui", toolbars), ("RibbonRoot.cui", ribbon), ("WorkspaceRoot.cui", workspaces), ("Menu_Package_Info.xml", info) })
                 {
                     using (StreamWriter w = new StreamWriter(zip.CreateEntry(part.Item1).Open()))
                     {
@@ -140,6 +148,12 @@ namespace IJMigrationTool.Tests
             Assert.Equal("MM_20", ((XmlElement)toolbars.SelectSingleNode("//Toolbar[@UID='TB_MINE']//MacroRef")).GetAttribute("MenuMacroID"));
             XmlDocument ribbon = Installations.ReadXml(Support20 + "mine.cuix", "RibbonRoot.cui");
             Assert.Equal("MM_20", ((XmlElement)ribbon.SelectSingleNode("//RibbonPanelSource[@UID='RBN_MINE']//RibbonCommandButton")).GetAttribute("MenuMacroID"));
+            XmlDocument workspaces = Installations.ReadXml(Support20 + "mine.cuix", "WorkspaceRoot.cui");
+            Assert.Equal(new[] { "RBN_DRAW", "RBN_MINE", "RBN_MORE" }, workspaces.SelectNodes("//Workspace[@UID='WS_1']//WSRibbonPanelSourceReference").OfType<XmlElement>().Select(e => e.GetAttribute("PanelId")));
+            Assert.Equal("Mine", workspaces.SelectSingleNode("//Workspace[@UID='WS_3']/Name").InnerText);
+            Assert.Equal("Mine ～ コピー", workspaces.SelectSingleNode("//Workspace[@UID='WS_2']/Name").InnerText);
+            XmlElement part = (XmlElement)Installations.ReadXml(Support20 + "mine.cuix", "Menu_Package_Info.xml").SelectSingleNode("//PartData");
+            Assert.NotEqual("2000-01-01T00:00:00.0000000+00:00", part.GetAttribute("PartData_Modified"));
 
             XmlDocument gtc = new XmlDocument();
             gtc.Load(Support20 + "mine.gtc");

@@ -10,6 +10,7 @@ using System.Text;
 using System.IO.Compression;
 using RegistryXML;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace IJMigrationTool
 {
@@ -1653,7 +1654,7 @@ namespace IJMigrationTool
                     {
                         XmlElement nel = (XmlElement)tgrp.OwnerDocument.ImportNode(sel, true);
 
-                        foreach (XmlElement pel in nel.GetElementsByTagName("WSRibbonPanelSourceReference"))
+                        foreach (XmlElement pel in nel.GetElementsByTagName("WSRibbonPanelSourceReference").Cast<XmlElement>().ToList())
                         {
                             string panelID = pel.GetAttribute("PanelId");
                             match = string.Format("WSRibbonPanelSourceReference[@PanelId='{0}']", panelID);
@@ -1776,7 +1777,7 @@ namespace IJMigrationTool
                         org = tgrp.GetElementsByTagName("Name").Item(0).InnerText;
                         trial = org;
                         cnt = 0;
-                        while (uids.Contains(trial))
+                        while (allT.Contains(trial))
                         {
                             if (cnt == 0)
                             {
@@ -1867,6 +1868,7 @@ namespace IJMigrationTool
             bModDoc = false;
 
             string fileN = "Menu_Package_Info.xml";
+            src = Path.Combine(src, fileN);
             trg = Path.Combine(trg, fileN);
             if (!File.Exists(src) || !File.Exists(trg))
             {
@@ -1891,6 +1893,7 @@ namespace IJMigrationTool
                     }
                     string ymd = string.Format("{0:O}", dto);
                     tel.SetAttribute("PartData_Modified", ymd);
+                    bModDoc = true;
                 }
                 if (bModDoc)
                 {
