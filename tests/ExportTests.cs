@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Xml;
+using Microsoft.Win32;
 using Xunit;
 
 namespace IJMigrationTool.Tests
@@ -13,7 +14,22 @@ namespace IJMigrationTool.Tests
         [Fact]
         public void ListPrintsEveryInstalledApplication()
         {
-            Assert.Equal(0, Tool.Run(out string output, "List"));
+            // a product whose Setup key has no path is passed over
+            const string NoPath = @"SOFTWARE\GaltaTro\IJCAD 2021 PRO JPN";
+            using (RegistryKey setup = Registry.LocalMachine.CreateSubKey(NoPath + @"\Setup"))
+            {
+                setup.SetValue("version", "21");
+                setup.Flush();
+            }
+            string output;
+            try
+            {
+                Assert.Equal(0, Tool.Run(out output, "List"));
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(NoPath);
+            }
             string[] lines = output.Split('\n').Select(l => l.Trim()).ToArray();
             Assert.Contains(Installations.V2019, lines);
             Assert.Contains(Installations.V2020, lines);
@@ -44,6 +60,20 @@ namespace IJMigrationTool.Tests
             Assert.Equal(new[] { "source", "exepath", "rootname", "longProfile", "shortProfile" }, names);
             Assert.NotNull(Installations.ReadXml(archive, "variables.xml"));
             Assert.Contains("UserData/Support/gcad.pgp", Installations.Entries(archive));
+        }
+
+        [Fact]
+        public void ExportTakesTheAddedFolderWithItsSubfolders()
+        {
+            string added = Path.Combine(Path.GetTempPath(), "added");
+            Directory.CreateDirectory(Path.Combine(added, "sub"));
+            File.WriteAllText(Path.Combine(added, "sub", "note.txt"), "note");
+            string archive = Path.Combine(Path.GetTempPath(), "added.zip");
+
+            ImportTests.WithSettings(new IJMigSettings { addList = { added } }, () => Installations.Export(Installations.V2019, archive));
+
+            XmlElement source = Installations.ReadXml(archive, "catalogue.xml").GetElementsByTagName("setting").OfType<XmlElement>().Single(e => e.GetAttribute("value") == added);
+            Assert.Contains(source.GetAttribute("name") + "/sub/note.txt", Installations.Entries(archive));
         }
 
         [Fact]

@@ -41,7 +41,7 @@ namespace IJMigrationTool.Tests
         /// <summary>
         /// Runs with the options file beside the exe holding these settings.
         /// </summary>
-        static void WithSettings(IJMigSettings settings, Action action)
+        internal static void WithSettings(IJMigSettings settings, Action action)
         {
             string fn = Path.Combine(Tool.Dir, "IJMigrationTool.xml");
             using (FileStream fs = new FileStream(fn, FileMode.Create))
@@ -183,6 +183,7 @@ namespace IJMigrationTool.Tests
             Cuix(Support20 + "kept.cuix", "^C^C_ARC", false);
             byte[] cuix20 = File.ReadAllBytes(Support20 + "kept.cuix");
             Installations.SetValue(R20 + @"\Profiles\kept\General", "Marker", "before", RegistryValueKind.String);
+            Installations.SetValue(R20 + @"\Profiles\kept\General", "Expandable", @"%HOME%\Support", RegistryValueKind.ExpandString);
 
             WithSettings(new IJMigSettings { makeBak = true }, () => Import(Installations.V2019, Installations.V2020, Unnamed, "kept"));
 
@@ -195,6 +196,7 @@ namespace IJMigrationTool.Tests
             Assert.Equal("^C^C_CIRCLE", menu.SelectSingleNode("//MenuMacro[@UID='MM_20']//Command").InnerText);
             Assert.Equal(cuix20, File.ReadAllBytes(Support20 + "kept.cuix.bk0"));
             Assert.Equal("before", Value(@"\kept.bk0\General", "Marker"));
+            Assert.Equal(@"%HOME%\Support", Value(@"\kept.bk0\General", "Expandable"));
         }
 
         [Fact]

@@ -55,7 +55,7 @@ namespace IJMigrationTool
             {
                 // Values are read as stored, without expanding environment strings. Together with
                 // the original kind, this keeps the copy identical.
-                object objValue = sourceKey.GetValue(valueName);
+                object objValue = sourceKey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                 RegistryValueKind valKind = sourceKey.GetValueKind(valueName);
                 destinationKey.SetValue(valueName, objValue, valKind);
             }

@@ -2165,7 +2165,7 @@ namespace IJMigrationTool
                         RegistryKey kItem = key.OpenSubKey(kname);
                         if (kItem != null)
                         {
-                            string path = kItem.GetValue("path").ToString();
+                            string path = kItem.GetValue("path") as string;
                             if (path != null)
                             {
                                 string exe = Path.Combine(path, "gcad.exe");
@@ -2854,7 +2854,7 @@ namespace IJMigrationTool
                             string id = "Source" + Convert.ToString(udlist.Count);
                             ItemSet itemset = new ItemSet(id, fn);
                             ItemList.Add(itemset);
-                            int len = fn.Length;
+                            int len = fn.Length + 1;
                             string[] filenames = Directory.GetFiles(fn, "*", System.IO.SearchOption.AllDirectories);
                             string id1 = Path.Combine(path, id);
                             txLog = txLog + string.Format("Copying {0} files from {1}\r\n", filenames.Length, fn);
