@@ -309,8 +309,12 @@ namespace IJMigrationTool
             saveFile = saveFileDialog.FileName;
             // FileSystem.CopyFile without an overwrite flag throws when the target exists, so any
             // existing file is removed first; File.Delete does nothing when the file is missing.
-            File.Delete(saveFile);
-            FileSystem.CopyFile(dstFile, saveFile);
+            // Saving onto the destination file itself merges into it in place.
+            if (string.Compare(saveFile, dstFile, true) != 0)
+            {
+                File.Delete(saveFile);
+                FileSystem.CopyFile(dstFile, saveFile);
+            }
 
             imp.mergeCuix(srcFile, saveFile);
         }

@@ -69,6 +69,8 @@ namespace IJMigrationTool
                 RegistryKey destSubKey = destinationKey.CreateSubKey(sourceSubKeyName);
                 RecurseCopyKey(sourceSubKey, destSubKey);
             }
+            sourceKey.Close();
+            destinationKey.Close();
         }
     }
 }

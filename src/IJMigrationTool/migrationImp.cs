@@ -2650,7 +2650,7 @@ namespace IJMigrationTool
             }
             else
             {
-                path = Regex.Replace(path, @"%PROGRAMFILES(X86)%", @"%PROGRAMFILES%", RegexOptions.IgnoreCase);
+                path = Regex.Replace(path, @"%PROGRAMFILES\(X86\)%", @"%PROGRAMFILES%", RegexOptions.IgnoreCase);
             }
 
             for (i = path.IndexOf("%"); i >= 0; i = path.IndexOf("%", i))
@@ -3831,6 +3831,7 @@ namespace IJMigrationTool
             {
                 updateRegistryPath(key.OpenSubKey(subkey, true));
             }
+            key.Close();
         }
 
         private void updateVariables()
@@ -3981,8 +3982,9 @@ namespace IJMigrationTool
                     txLog += string.Format("Skip toolbar update  from {0} to {1}\r\n", src_ver, trg_ver);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                txLog += ex.Message + "\r\n";
             }
         }
 
