@@ -76,7 +76,7 @@ namespace IJMigrationTool
                         List<ItemSet> items = miginp.searchSettings();
                         for (int i = 0; i < items.Count; i++)
                         {
-                            ItemSet item = (ItemSet)items[i];
+                            ItemSet item = items[i];
                             if (String.Compare(item.ItemDisp, Appl, true) == 0)
                             {
                                 AppFile = item.ItemValue;
@@ -126,7 +126,7 @@ namespace IJMigrationTool
 
                                 for (int i = 0; i < items2.Count; i++)
                                 {
-                                    ItemSet item = (ItemSet)items2[i];
+                                    ItemSet item = items2[i];
                                     if (String.Compare(item.ItemDisp, Appl, true) == 0)
                                     {
                                         AppFile = item.ItemValue;
@@ -181,7 +181,7 @@ namespace IJMigrationTool
                     List<ItemSet> items = miginp.searchSettings();
                     for (int i = 0; i < items.Count; i++)
                     {
-                        ItemSet item = (ItemSet)items[i];
+                        ItemSet item = items[i];
                         Console.WriteLine(item.ItemDisp);
                     }
                 }
@@ -196,7 +196,7 @@ namespace IJMigrationTool
                         List<ItemSet> items = miginp.searchSettings();
                         for (int i = 0; i < items.Count; i++)
                         {
-                            ItemSet item = (ItemSet)items[i];
+                            ItemSet item = items[i];
                             if (String.Compare(item.ItemDisp, Appl, true) == 0)
                             {
                                 AppFile = item.ItemValue;

@@ -1342,7 +1342,7 @@ namespace IJMigrationTool
                 }
 
                 XmlElement tel = (XmlElement)tgrp.SelectSingleNode(match);
-                XmlElement parent_makeup = (XmlElement)sel;
+                XmlElement parent_makeup = sel;
                 while (tel == null)
                 {
                     XmlElement makeup = (XmlElement)parent_makeup.ParentNode;
@@ -3035,7 +3035,7 @@ namespace IJMigrationTool
                 curDoc = new XmlDocument();
                 curDoc.Load(Path.Combine(ITempPath,"currentUser.xml"));
                 //HEAD
-                foreach (XmlElement g0 in ((XmlElement)((XmlElement)((XmlElement)((XmlElement)((XmlElement)((XmlElement)curDoc.DocumentElement.FirstChild).FirstChild).FirstChild).FirstChild).FirstChild).FirstChild).ChildNodes)
+                foreach (XmlElement g0 in curDoc.DocumentElement.FirstChild.FirstChild.FirstChild.FirstChild.FirstChild.FirstChild.ChildNodes)
                 {
                     if (string.Compare(g0.GetAttribute("name"), "Profiles", true) == 0)
                     {
@@ -3655,7 +3655,7 @@ namespace IJMigrationTool
             }
             if (chg != org)
             {
-                key.SetValue("DefaultFormatForSave", (int)chg);
+                key.SetValue("DefaultFormatForSave", chg);
                 txLog += string.Format("Update DefaultFormatForSave old={0} new={1}\r\n", org, chg);
             }
             else
