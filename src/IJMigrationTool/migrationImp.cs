@@ -2086,18 +2086,18 @@ namespace IJMigrationTool
         #endregion
 
         #region zip functions
-        public unsafe void CreateFromDirectory(string path, string filename)
+        public void CreateFromDirectory(string path, string filename)
         {
             string arg = string.Format("a -tzip \"{0}\" \"{1}\\*\"", filename, path);
             StringBuilder stringBuilder = new StringBuilder(1024);
-            int number = SevenZip((IntPtr)0, arg, stringBuilder, 1024U);
+            SevenZip(IntPtr.Zero, arg, stringBuilder, 1024U);
         }
 
-        public unsafe void ExtractToDirectory(string filename, string path)
+        public void ExtractToDirectory(string filename, string path)
         {
             string arg = string.Format("x -tzip \"{0}\" -o\"{1}\" -r", filename, path);
             StringBuilder stringBuilder = new StringBuilder(1024);
-            int number = SevenZip((IntPtr)0, arg, stringBuilder, 1024U);
+            SevenZip(IntPtr.Zero, arg, stringBuilder, 1024U);
         }
         #endregion
 
@@ -3163,7 +3163,7 @@ namespace IJMigrationTool
                 string s1 = string.Join(@"\", paths) + @"\";
                 paths = ILongProfile.Split('\\');
                 paths[0] = "";
-                string s2=string.Join(@"\", paths) + @"\"; ;
+                string s2=string.Join(@"\", paths) + @"\";
                 modList.Add(new ItemSet(Regex.Escape(s1), shortprofile));
                 modList.Add(new ItemSet(Regex.Escape(s2), longprofile));
             }
@@ -3242,8 +3242,6 @@ namespace IJMigrationTool
                     {
                         vname = "";
                     }
-
-                    object old = trg.GetValue(vname, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
 
                     if (vtype == "")
                     {
@@ -3864,7 +3862,7 @@ namespace IJMigrationTool
                     if (item.GetAttribute("action") == "update")
                     {
                         StringBuilder sb = new StringBuilder(512);
-                        uint s= GetPrivateProfileString(app, key, "", sb, 512, path);
+                        GetPrivateProfileString(app, key, "", sb, 512, path);
                         value = sb.ToString();
                         value = updateDirectory(value);
                     }
