@@ -3034,7 +3034,7 @@ namespace IJMigrationTool
             {
                 curDoc = new XmlDocument();
                 curDoc.Load(Path.Combine(ITempPath,"currentUser.xml"));
-                //HEAD
+                //the saved key, as overwriteRegistry walks to it
                 foreach (XmlElement g0 in curDoc.DocumentElement.FirstChild.FirstChild.FirstChild.FirstChild.FirstChild.FirstChild.ChildNodes)
                 {
                     if (string.Compare(g0.GetAttribute("name"), "Profiles", true) == 0)
@@ -3325,12 +3325,12 @@ namespace IJMigrationTool
             RegistryKey parent = Registry.CurrentUser.OpenSubKey(regpath.Substring(regpath.IndexOf("\\") + 1), true);
 
             XmlElement src = curDoc.DocumentElement;
-            src = src.FirstChild as XmlElement;   //HEAD
-            src = src.FirstChild as XmlElement;   //XMLRegData
-            src = src.FirstChild as XmlElement;   //registry
             src = src.FirstChild as XmlElement;   //HKEY_CURRENT_USER
-            src = src.FirstChild as XmlElement;   //SOFTWARE
+            src = src.FirstChild as XmlElement;   //Software
             src = src.FirstChild as XmlElement;   //GaltaTro
+            src = src.FirstChild as XmlElement;   //IJCAD <edition>
+            src = src.FirstChild as XmlElement;   //<Rnn>
+            src = src.FirstChild as XmlElement;   //<lang>, the saved key
 
             overwriteRegistry(regpath, src, parent);
 
